@@ -137,12 +137,12 @@ public sealed class TunnelHost : IAsyncDisposable
         var current = active;
         return new TunnelStatus(
             RoomId: current?.RoomId,
-            LocalAddress: current is null ? null : Ipv4.ToAddress(current.LocalIp).ToString(),
-            CoordinatorConnected: current?.Client.IsConnected ?? false,
+            LocalVirtualIp: current is null ? null : Ipv4.ToAddress(current.LocalIp).ToString(),
+            RelayConnected: current?.Client.IsConnected ?? false,
             Peers: current?.Client.Traffic ?? Array.Empty<PeerTraffic>(),
             ServiceVersion: serviceVersion,
-            LastError: lastError,
-            GameSettingsWritable: gameSettings?.CanWrite() ?? false);
+            Error: lastError,
+            GameSettingsAvailable: gameSettings?.CanWrite() ?? false);
     }
 
     private async Task StopActiveAsync()
