@@ -160,7 +160,7 @@ public sealed class AgentConnection : IAsyncDisposable
         var available = install is not null && tunnelStatus is { Ok: true, Status.GameSettingsAvailable: true };
         var status = new AgentStatus(
             _agentVersion,
-            !_launcher.IsRunning ? (_network is null ? AgentState.Idle : AgentState.InRoom) : AgentState.InGame,
+            !_launcher.IsRunning ? (_network is null ? AgentState.Idle : AgentState.NetworkReady) : AgentState.GameRunning,
             install is not null,
             install?.Version,
             install?.Editions ?? [],
@@ -422,7 +422,7 @@ public sealed class AgentConnection : IAsyncDisposable
 
     private async Task OnGameExitedAsync(GameExitReport report)
     {
-        _log.Write(report.ExitCode == 0 ? AgentLogLevel.Info : AgentLogLevel.Error, "Game",
+        _log.Write(report.ExitCode == 0 ? AgentLogLevel.Information : AgentLogLevel.Error, "Game",
             $"Game closed after {(report.ExitedAt - report.StartedAt).TotalMinutes:0.#} min (exit code {report.ExitCode}).");
         // Runs before the tunnel is stopped and before the settings are restored, because the
         // watcher reports round results for a room that is still live.
@@ -462,7 +462,7 @@ public sealed class AgentConnection : IAsyncDisposable
             }
             await Task.Delay(TimeSpan.FromSeconds(2)); // registration is not always immediate
         }
-        _log.Write(AgentLogLevel.Info, "Game", "Windows has no crash record for the game.");
+        _log.Write(AgentLogLevel.Information, "Game", "Windows has no crash record for the game.");
     }
 
     /// <summary>Reports what the tunnel saw to the server at the end of a game; the tunnel still

@@ -27,13 +27,13 @@ public sealed class AgentLog
     public Guid RunId { get; } = Guid.NewGuid();
 
     /// <summary>Lines at this level and above are queued for the server.</summary>
-    public AgentLogLevel UploadLevel { get; init; } = AgentLogLevel.Info;
+    public AgentLogLevel UploadLevel { get; init; } = AgentLogLevel.Information;
 
     public event Action<AgentLogRecord, string>? Written;
 
     public void Debug(string category, string message) => Write(AgentLogLevel.Debug, category, message);
-    public void Info(string category, string message) => Write(AgentLogLevel.Info, category, message);
-    public void Warn(string category, string message, Exception? exception = null) => Write(AgentLogLevel.Warn, category, message, exception);
+    public void Info(string category, string message) => Write(AgentLogLevel.Information, category, message);
+    public void Warn(string category, string message, Exception? exception = null) => Write(AgentLogLevel.Warning, category, message, exception);
     public void Error(string category, string message, Exception? exception = null) => Write(AgentLogLevel.Error, category, message, exception);
 
     /// <summary>Local line always; the upload queue for lines at or above the configured level.</summary>
@@ -77,7 +77,7 @@ public sealed class AgentLog
     }
 
     public static string Format(AgentLogRecord r) =>
-        $"{r.At.ToLocalTime():yyyy-MM-dd HH:mm:ss} {(r.Level == AgentLogLevel.Info ? "" : $"[{r.Level}] ")}{r.Message}";
+        $"{r.At.ToLocalTime():yyyy-MM-dd HH:mm:ss} {(r.Level == AgentLogLevel.Information ? "" : $"[{r.Level}] ")}{r.Message}";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -124,11 +124,11 @@ public sealed class AgentLog
             }
 
             if (dropped > 0)
-            { points.Add(new AgentLogRecord(DateTimeOffset.UtcNow, AgentLogLevel.Warn, "console", $"{dropped} line(s) could not be written to the outbox (full disk?) and are lost.", null)); }
+            { points.Add(new AgentLogRecord(DateTimeOffset.UtcNow, AgentLogLevel.Warning, "console", $"{dropped} line(s) could not be written to the outbox (full disk?) and are lost.", null)); }
 
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Post, HubEndpoints.Logs);
+                using var request = new HttpRequestMessage(HttpMethod.Post, AgentApiRoutes.Logs);
                 request.Headers.Add("X-Agent-Auth", token);
                 request.Headers.UserAgent.Add(new ProductInfoHeaderValue("ZenbeZo.Agent", agentVersion));
                 request.Content = JsonContent.Create(new AgentLogBatch(Environment.MachineName, points), options: JsonSerializerOptions.Web);

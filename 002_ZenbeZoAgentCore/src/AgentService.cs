@@ -313,7 +313,7 @@ public sealed class AgentService : IAsyncDisposable
                     options.HttpMessageHandlerFactory = _ => _handlerFactory();
                 _configureHub?.Invoke(options);
             },
-            isIdle: () => Idle);
+            idle: () => Idle);
         connection.JoinRequested += (cmd) => JoinRequested?.Invoke(cmd);
         connection.NotificationReceived += n => Notification?.Invoke(n);
         connection.UpdateCheckRequested += () => _ = CheckForUpdateAsync(_lifetime.Token, askedByPlayer: true);

@@ -32,14 +32,8 @@ public class NetworkControlTests
         using var relay = new RelayServer(new IPEndPoint(IPAddress.Loopback, 0), secret);
         var relayRun = relay.RunAsync(stop.Token);
 
-        var pipeName = "ReadyRoom.Test." + Guid.NewGuid().ToString("N");
-        var caller = "player-one";
-        await using var host = new TunnelHost(new ChannelDeviceFactory(), "0.1.2");
-        var server = new NetworkControlServer(host,
-            () => new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous),
-            identifyCaller: _ => caller);
-        var serving = server.RunAsync(stop.Token);
+        await using var service = new TestNetworkService();
+        var pipeName = service.PipeName;
 
         var status = await SendAsync(pipeName, new ControlRequest(ControlRequest.StatusType));
         Assert.True(status.Ok);
@@ -58,36 +52,28 @@ public class NetworkControlTests
         Assert.True(await Wait.UntilAsync(async () =>
             (await SendAsync(pipeName, new ControlRequest(ControlRequest.StatusType))).Status!.RelayConnected, TimeSpan.FromSeconds(5)));
 
-        caller = "player-two";
+        service.Caller = "player-two";
         Assert.Equal(TunnelHost.AnotherUserMessage, (await SendAsync(pipeName, new ControlRequest(ControlRequest.StartType, start))).Error);
         Assert.Equal(TunnelHost.AnotherUserMessage, (await SendAsync(pipeName, new ControlRequest(ControlRequest.StopType, RoomId: roomId))).Error);
 
-        caller = "player-one";
+        service.Caller = "player-one";
         var stopped = await SendAsync(pipeName, new ControlRequest(ControlRequest.StopType, RoomId: roomId));
         Assert.True(stopped.Ok);
         Assert.Null(stopped.Status!.RoomId);
 
         await stop.CancelAsync();
-        await serving;
         await relayRun;
     }
 
     [Fact]
     public async Task Lines_that_are_not_requests_are_answered_as_such()
     {
-        using var stop = new CancellationTokenSource();
-        var pipeName = "ReadyRoom.Test." + Guid.NewGuid().ToString("N");
-        await using var host = new TunnelHost(new ChannelDeviceFactory(), "0.1.2");
-        var serving = new NetworkControlServer(host,
-            () => new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous)).RunAsync(stop.Token);
+        await using var service = new TestNetworkService(withGameSettings: false);
+        var pipeName = service.PipeName;
 
         Assert.Equal("Malformed request.", (await SendAsync(pipeName, "{not json")).Error);
         Assert.Equal("Unknown request.", (await SendAsync(pipeName, """{"type":"start"}""")).Error);
         Assert.Equal("Game settings aren't available.",
             (await SendAsync(pipeName, """{"type":"applyGameSettings","gameSettings":{"playerName":"Ghost-1"}}""")).Error);
-
-        await stop.CancelAsync();
-        await serving;
     }
 }

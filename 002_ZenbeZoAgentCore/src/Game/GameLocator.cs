@@ -45,8 +45,10 @@ public static class GameLocator
             candidates.Add(userConfiguredDirectory);
         }
         string? registryVersion = null;
-        using (var key = Registry.LocalMachine.OpenSubKey(RegistryKeyPath))
+        // There is no registry off Windows.
+        if (OperatingSystem.IsWindows())
         {
+            using var key = Registry.LocalMachine.OpenSubKey(RegistryKeyPath);
             if (key?.GetValue("InstallationPath") is string registryPath)
             {
                 candidates.Add(registryPath);
@@ -65,7 +67,7 @@ public static class GameLocator
             {
                 // a single edition is reported for every install
                 return new GameInstall(
-                    directory, executable, [GameEdition.GoldenGun], HashGameFiles(executable),
+                    directory, executable, [GameEdition.RogueSpear], HashGameFiles(executable),
                     registryVersion);
             }
         }

@@ -140,12 +140,12 @@ public sealed class NetworkControlServer
             WarmUpIdentification();
         }
 
+        NamedPipeServerStream? pipe = null;
         while (!ct.IsCancellationRequested)
         {
-            NamedPipeServerStream pipe;
             try
             {
-                pipe = _createPipe();
+                pipe ??= _createPipe();
             }
             catch (IOException e)
             {
@@ -168,10 +168,18 @@ public sealed class NetworkControlServer
                 return;
             }
 
+            // The next instance is listening before this one is handed on: off Windows the pipe's name
+            // lives only while an instance does, and a request answered at once would close the last one.
+            var connected = pipe;
+            pipe = null;
+            try { pipe = _createPipe(); }
+            catch (IOException) { }
+
             // Unawaited from the loop, but tied to the caller's token: shutting the service down cancels every
             // in-flight connection.
-            _ = HandleAsync(pipe, ct);
+            _ = HandleAsync(connected, ct);
         }
+        pipe?.Dispose();
     }
 
     private async Task HandleAsync(NamedPipeServerStream pipe, CancellationToken ct)
