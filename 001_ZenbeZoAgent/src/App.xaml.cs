@@ -111,7 +111,7 @@ public partial class App : System.Windows.Application
         await Agent.StartAsync();
         // Checked only after StartAsync, so Phase reflects the stored sign-in state rather than
         // the initial one.
-        if (args.Contains("--pair") && Agent.Phase == AgentPhase.SignedOut)
+        if (args.Contains("--pair") && Agent.Phase == AgentPhase.NotPaired)
             _window.BeginSignIn();
     }
 

@@ -264,7 +264,7 @@ public partial class MainWindow : Window
             {
                 _agent.Logger.Warn("Window", "Website sign-in refused (401): this PC's token is no longer accepted.", null);
                 ShowWebError("This PC is signed out.", "It was removed from your account on the website.", "Sign in again",
-                    () => ((App)Application.Current).SignOutAsync(this, restart: false));
+                    () => ((App)Application.Current).SignOutAsync(this, confirm: false));
                 return;
             }
             if (e.HttpStatusCode >= 500)
@@ -325,15 +325,15 @@ public partial class MainWindow : Window
     private void Render()
     {
         var phase = _agent.Phase;
-        // Disconnected still counts as in the lobby, so a dropped connection keeps the page rather
+        // Offline still counts as in the lobby, so a dropped connection keeps the page rather
         // than falling back to the sign-in panel.
-        var inLobby = phase is AgentPhase.Connecting or AgentPhase.Connected or AgentPhase.Disconnected;
+        var inLobby = phase is AgentPhase.Connecting or AgentPhase.Connected or AgentPhase.Offline;
 
         var (status, color) = phase switch
         {
             AgentPhase.Connected => ($"Online as {_agent.Settings.PairedCallsign}", "Ok"),
             AgentPhase.Connecting => ("Connecting…", "Muted"),
-            AgentPhase.Disconnected => ("Offline · reconnecting", "Danger"),
+            AgentPhase.Offline => ("Offline · reconnecting", "Danger"),
             AgentPhase.Pairing => ("Signing in…", "Accent"),
             _ => ("Not signed in", "Muted"),
         };
