@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using ZenbeZo.Tunnel;
 using ZenbeZo.Tunnel.Control;
+using ZenbeZo.Tunnel.GameSettings;
 
 namespace ZenbeZo.Tests;
 
@@ -75,5 +76,31 @@ public class NetworkControlTests
         Assert.Equal("Unknown request.", (await SendAsync(pipeName, """{"type":"start"}""")).Error);
         Assert.Equal("Game settings aren't available.",
             (await SendAsync(pipeName, """{"type":"applyGameSettings","gameSettings":{"playerName":"Ghost-1"}}""")).Error);
+    }
+
+    [Fact]
+    public async Task The_host_refuses_bad_starts_and_keeps_the_game_settings_to_whoever_applied_them()
+    {
+        var settings = new RecordingGameSettings();
+        await using var host = new TunnelHost(new ChannelDeviceFactory(), "0.1.2", gameSettings: settings);
+        var start = new StartTunnelRequest(Guid.NewGuid(), "10.77.9.2", "10.77.9.0/24", "127.0.0.1:47100",
+            Convert.ToBase64String(new byte[RelayTicket.EncodedLength]), Convert.ToBase64String(new byte[32]), null!);
+
+        async Task<string?> Refusal(StartTunnelRequest request) => (await host.StartAsync(request, "one", CancellationToken.None)).Error;
+        Assert.Equal("Room network must be inside 10.77.0.0/16.", await Refusal(start with { NetworkCidr = "10.78.9.0/24" }));
+        Assert.Equal("Room network must be inside 10.77.0.0/16.", await Refusal(start with { LocalVirtualIp = "10.77.9.255" }));
+        Assert.Equal("Invalid room key.", await Refusal(start with { RoomKey = Convert.ToBase64String(new byte[16]) }));
+        Assert.Equal("Invalid relay ticket.", await Refusal(start with { RelayTicket = Convert.ToBase64String(new byte[10]) }));
+        Assert.Equal("Invalid game path.", await Refusal(start with { GameExecutable = "/games/RogueSpear.exe" }));
+        Assert.StartsWith("Couldn't find the relay", await Refusal(start with { RelayEndpoint = "127.0.0.1:0" }));
+        Assert.Null(host.Status().RoomId);
+
+        var mine = new GameLaunchSettings("Ghost-1", null, null, null, "10.77.9.3", "10.77.9.2");
+        Assert.True((await host.ApplyGameSettingsAsync(mine, "one")).Ok);
+        Assert.Equal(TunnelHost.AnotherUserMessage, (await host.ApplyGameSettingsAsync(mine, "two")).Error);
+        Assert.Equal(TunnelHost.AnotherUserMessage, (await host.RestoreGameSettingsAsync("two")).Error);
+        Assert.True((await host.RestoreGameSettingsAsync("one")).Ok);
+        Assert.True((await host.ApplyGameSettingsAsync(mine, "two")).Ok);
+        Assert.Equal(1, settings.Restores);
     }
 }
