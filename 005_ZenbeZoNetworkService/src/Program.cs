@@ -72,6 +72,7 @@ public sealed class ControlService(IPacketDeviceFactory devices, ILoggerFactory 
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        // The service itself keeps full control, which includes creating the next instance.
         security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!,
             PipeAccessRights.FullControl, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(NetworkControl.PipeName, PipeDirection.InOut,
