@@ -25,5 +25,8 @@ public sealed class FileGameSettingsStore(string dataDirectory) : IGameSettingsS
         return null;
     }
 
-    public void Restore() => File.Delete(FilePath);
+    public void Restore()
+    {
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+    }
 }
