@@ -118,7 +118,9 @@ public sealed class AgentLog
             // Everything in the outbox is unparseable; remove the whole batch so it does not block every future upload.
             if (points.Count == 0)
             {
-                // Removing them also stops the same lines being read again on every later call.
+                // Removing them also stops the same lines being read again on every later call. The
+                // drop count goes back for the next batch that is sent.
+                Interlocked.Add(ref _dropped, dropped);
                 RemoveFirstOutboxLines(lines.Count);
                 return UploadResult.NothingToSend;
             }
@@ -162,6 +164,8 @@ public sealed class AgentLog
     /// <summary>At most one batch's worth of outbox lines, capped by count and characters; anything larger is sent on the next tick, and never fed to the deserializer in one go.</summary>
     private List<string> ReadFirstOutboxLines()
     {
+        // Under the writers' lock, so a line written meanwhile doesn't find the file held open.
+        using var scope = _lock.EnterScope();
         if (!File.Exists(OutboxPath))
         { return []; }
 
@@ -186,6 +190,9 @@ public sealed class AgentLog
     /// <summary>Removes the first <paramref name="count"/> lines of the outbox and rewrites the rest; deletes the file when nothing remains.</summary>
     private void RemoveFirstOutboxLines(int count)
     {
+        // The writers' lock is held from the read to the rewrite, so a line appended meanwhile is
+        // neither overwritten nor kept from its file.
+        using var scope = _lock.EnterScope();
         if (count == 0 || !File.Exists(OutboxPath))
         { return; }
 

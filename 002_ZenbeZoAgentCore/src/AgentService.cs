@@ -243,7 +243,7 @@ public sealed class AgentService : IAsyncDisposable
                 return true;
             }
             // Any outcome other than Denied is reported as an expired code.
-            Problem = result.Status == PairStatus.Denied ? "Pairing was denied on the website." : "The pairing code expired. Try again.";
+            Problem = result?.Status == PairStatus.Denied ? "Pairing was denied on the website." : "The pairing code expired. Try again.";
             Write(Problem, AgentLogLevel.Warning, category: "Pairing");
             SetPhase(AgentPhase.NotPaired);
             return false;

@@ -110,6 +110,33 @@ public class AgentServiceTests
     }
 
     [Fact]
+    public async Task Log_lines_written_while_an_upload_removes_sent_lines_are_all_sent()
+    {
+        var log = new AgentLog(TempDirectory());
+        var server = new CountingLogServer();
+        using var http = new HttpClient(server) { BaseAddress = new Uri("http://lobby.test/") };
+        var writing = Task.Run(() =>
+        {
+            for (var i = 0; i < 2000; i++) log.Info("Test", $"Line {i}");
+        });
+        while (!writing.IsCompleted) await log.UploadAsync(http, "token", "1.0.0");
+        while (await log.UploadAsync(http, "token", "1.0.0") == AgentLog.UploadResult.Sent) { }
+        Assert.Equal(2000, server.Lines);
+    }
+
+    /// <summary>A lobby that takes every log batch and counts its lines.</summary>
+    sealed class CountingLogServer : HttpMessageHandler
+    {
+        public int Lines;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Interlocked.Add(ref Lines, (await request.Content!.ReadFromJsonAsync<AgentLogBatch>(ct))!.Records.Count);
+            return new HttpResponseMessage(System.Net.HttpStatusCode.NoContent);
+        }
+    }
+
+    [Fact]
     public async Task The_room_network_comes_up_on_join_and_goes_on_leave()
     {
         await using var lobby = await TestLobby.StartAsync();

@@ -57,4 +57,34 @@ public class GameTests
 
         Assert.Throws<OperationCanceledException>(() => MapFingerprints.Add(game, maps, cache, new CancellationToken(true)));
     }
+
+    [Fact]
+    public async Task Results_files_are_reported_once_readable_and_a_failing_report_does_not_stop_the_watch()
+    {
+        var folder = AgentServiceTests.TempDirectory();
+        await using var watcher = new GameResultsWatcher([folder]);
+        var reported = new List<string>();
+        watcher.ResultsWritten += (name, text, _) =>
+        {
+            lock (reported) reported.Add(name);
+            return name == "RSResults2.log" ? throw new IOException("The report couldn't be sent.") : Task.CompletedTask;
+        };
+
+        // The game still holds the file for longer than a pass waits.
+        using (var game = new FileStream(Path.Combine(folder, "RSResults1.log"), FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            game.Write("Round 1"u8);
+            game.Flush();
+            await watcher.ScanAsync();
+            Assert.Empty(reported);
+        }
+        await watcher.ScanAsync();
+        Assert.Equal(["RSResults1.log"], reported);
+
+        watcher.Start();
+        File.WriteAllText(Path.Combine(folder, "RSResults2.log"), "Round 2");
+        Assert.True(await Wait.UntilAsync(() => { lock (reported) return reported.Contains("RSResults2.log"); }, TimeSpan.FromSeconds(10)));
+        File.WriteAllText(Path.Combine(folder, "RSResults3.log"), "Round 3");
+        Assert.True(await Wait.UntilAsync(() => { lock (reported) return reported.Contains("RSResults3.log"); }, TimeSpan.FromSeconds(10)));
+    }
 }

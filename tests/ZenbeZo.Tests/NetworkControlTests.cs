@@ -103,4 +103,22 @@ public class NetworkControlTests
         Assert.True((await host.ApplyGameSettingsAsync(mine, "two")).Ok);
         Assert.Equal(1, settings.Restores);
     }
+
+    [Fact]
+    public async Task A_room_whose_adapter_failed_still_frees_it_when_stopped()
+    {
+        var devices = new ChannelDeviceFactory();
+        await using var host = new TunnelHost(devices, "0.1.2");
+        var start = new StartTunnelRequest(Guid.NewGuid(), "10.77.9.2", "10.77.9.0/24", "127.0.0.1:47100",
+            Convert.ToBase64String(new byte[RelayTicket.EncodedLength]), Convert.ToBase64String(new byte[32]), null!);
+        Assert.True((await host.StartAsync(start, "one", CancellationToken.None)).Ok);
+
+        // Once the tunnel reads from the adapter, the adapter fails.
+        devices.Last!.FromGame.Writer.TryWrite(ChannelDevice.Packet("10.77.9.2", "192.168.1.1", "off the room"));
+        Assert.True(await Wait.UntilAsync(() => devices.Last.FromGame.Reader.Count == 0, TimeSpan.FromSeconds(5)));
+        devices.Last.FromGame.Writer.Complete(new IOException("The adapter went away."));
+        Assert.True((await host.StopAsync(start.RoomId, "one")).Ok);
+        Assert.True(devices.Last.Disposed);
+        Assert.Null(host.Status().RoomId);
+    }
 }

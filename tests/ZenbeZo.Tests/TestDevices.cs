@@ -15,7 +15,13 @@ sealed class ChannelDevice : IPacketDevice
 
     public void WritePacket(ReadOnlySpan<byte> packet) => ToGame.Writer.TryWrite(packet.ToArray());
 
-    public ValueTask DisposeAsync() => default;
+    public bool Disposed { get; private set; }
+
+    public ValueTask DisposeAsync()
+    {
+        Disposed = true;
+        return default;
+    }
 
     /// <summary>The next packet delivered to the game, or null when none comes within the time.</summary>
     public async Task<byte[]?> NextAsync(TimeSpan within)

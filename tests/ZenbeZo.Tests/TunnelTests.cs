@@ -41,8 +41,10 @@ public class TunnelTests
         await a.device.FromGame.Writer.WriteAsync(broadcast);
         Assert.Equal(broadcast, await b.device.NextAsync(Patience));
 
-        Assert.Contains(new PeerTraffic(Ipv4.Parse("10.77.1.3"), unicast.Length, 0), a.client.Traffic);
-        Assert.Contains(new PeerTraffic(Ipv4.Parse("10.77.1.2"), 0, unicast.Length + broadcast.Length), b.client.Traffic);
+        // A packet is counted just after it is handed on, so the counts may trail it a little.
+        Assert.True(await Wait.UntilAsync(() =>
+            a.client.Traffic.Contains(new PeerTraffic(Ipv4.Parse("10.77.1.3"), unicast.Length, 0))
+            && b.client.Traffic.Contains(new PeerTraffic(Ipv4.Parse("10.77.1.2"), 0, unicast.Length + broadcast.Length)), Patience));
 
         // The forged member is never acknowledged, and what it sends doesn't reach B: the next
         // packet B gets is A's.
@@ -154,6 +156,7 @@ public class TunnelTests
 
         await stop.CancelAsync();
         await relayRun;
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => reading);
+        // The reader ends with the stop, whether or not its last receive saw the cancellation.
+        try { await reading; } catch (OperationCanceledException) { }
     }
 }

@@ -43,6 +43,10 @@ public sealed class GameLauncher : IGameLauncher
             {
                 start.ArgumentList.Add(argument);
             }
+            // The previous game has exited, so its handle is released; the field is cleared so a
+            // start that fails leaves no disposed process behind.
+            _process?.Dispose();
+            _process = null;
             _process = Process.Start(start);
         }
         catch (Win32Exception ex)

@@ -62,7 +62,15 @@ public sealed class GameResultsWatcher : IAsyncDisposable
                 // loop through the caught cancellation.
                 while (await timer.WaitForNextTickAsync(_stop.Token))
                 {
-                    await ScanAsync();
+                    try
+                    {
+                        await ScanAsync();
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        // A handler that throws costs only this pass; later results are still
+                        // picked up.
+                    }
                 }
             }
             catch (OperationCanceledException)
@@ -115,6 +123,14 @@ public sealed class GameResultsWatcher : IAsyncDisposable
         {
             // the file may still be held open by the game
             var text = await ReadWhenCompleteAsync(path);
+            if (text is null)
+            {
+                // Not readable yet: forgotten again, so the next pass tries it once more.
+                lock (_scanLock)
+                {
+                    _seen.Remove(path);
+                }
+            }
             if (text is not null && ResultsWritten is { } handler)
             {
                 await handler(Path.GetFileName(path), text, new DateTimeOffset(written, TimeSpan.Zero));
@@ -154,7 +170,7 @@ public sealed class GameResultsWatcher : IAsyncDisposable
             await Task.Delay(300);
             attempt++;
         }
-        return null; // still locked or never stabilised: give up
+        return null; // still locked or never stabilised: give up for this pass
     }
 
     public async ValueTask DisposeAsync()

@@ -152,9 +152,9 @@ public sealed class TunnelHost : IAsyncDisposable
         // immediately.
         active = null;
         await a.Stop.CancelAsync();
-        // Cancellation of the run is the expected way it ends, so only that exception is
-        // swallowed.
-        try { await a.Run; } catch (OperationCanceledException) { }
+        // Cancellation is the expected way the run ends; a run that already failed (its adapter
+        // gone, say) is torn down all the same, so its client, adapter and token source are freed.
+        try { await a.Run; } catch (Exception) { }
         a.Client.Dispose();
         await a.Device.DisposeAsync();
         a.Stop.Dispose();
