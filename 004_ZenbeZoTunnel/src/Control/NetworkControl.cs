@@ -12,9 +12,9 @@ public interface IGameSettingsStore
     void Restore();
 }
 
-/// <summary>NET-002 household control pipe (C013).</summary>
+/// <summary>The network service's control pipe.</summary>
 public static class NetworkControl
 {
-    /// <summary>The household control pipe name.</summary>
+    /// <summary>The control pipe's name.</summary>
     public const string PipeName = "ReadyRoom.Network";
 }

@@ -44,7 +44,7 @@ public sealed class TunnelHost : IAsyncDisposable
         if (validation is not null) return new ControlResponse(false, validation);
         var (localIp, subnet, roomKey, ticket) = parts;
 
-        // Resolution can take an arbitrary amount of time; the gate is only taken afterward (C011), and only
+        // Resolution can take an arbitrary amount of time; the gate is only taken afterward, and only
         // around the short synchronous section that frees, creates, and registers.
         IPEndPoint relay;
         try { relay = await ResolveAsync(request.RelayEndpoint, ct); }
@@ -125,7 +125,7 @@ public sealed class TunnelHost : IAsyncDisposable
             if (settingsOwner is not null && settingsOwner != callerId)
                 return new ControlResponse(false, AnotherUserMessage);
             gameSettings.Restore();
-            settingsOwner = null; // C013: a restore releases ownership
+            settingsOwner = null; // a restore releases ownership
             return new ControlResponse(true, null, Status());
         }
         finally { gate.Release(); }
@@ -168,7 +168,7 @@ public sealed class TunnelHost : IAsyncDisposable
         try { subnet = Subnet.Parse(r.NetworkCidr); ip = Ipv4.Parse(r.LocalVirtualIp); }
         catch (FormatException) { return "Invalid room network."; }
 
-        // C020: only subnets inside the platform's /16.
+        // Only subnets inside the platform's /16.
         if (subnet.PrefixLength is < 16 or > 30 || !PlatformRange.Contains(subnet.Network) || !subnet.ContainsHost(ip))
             return "Room network must be inside 10.77.0.0/16.";
 
@@ -183,7 +183,7 @@ public sealed class TunnelHost : IAsyncDisposable
         return null;
     }
 
-    /// <summary>C020: the path must name RogueSpear.exe by an absolute path on a fixed local drive.</summary>
+    /// <summary>The path must name RogueSpear.exe by an absolute path on a fixed local drive.</summary>
     public static bool IsSafeLocalGamePath(string exe)
     {
         // Requires a drive-letter root such as C:\ and rejects UNC and relative forms before any
