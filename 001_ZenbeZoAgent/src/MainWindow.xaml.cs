@@ -155,7 +155,7 @@ public partial class MainWindow : Window
         _recentSignIns.Enqueue(now);
 
         // Escaping keeps the return path's own '?' and '&' inside the returnUrl value.
-        var target = new Uri(Server, $"/api/agent/web-session?returnUrl={Uri.EscapeDataString(returnPath)}");
+        var target = new Uri(Server, $"{AgentApiRoutes.WebSession}?returnUrl={Uri.EscapeDataString(returnPath)}");
         // Form-encoded body to match the Content-Type header below.
         var body = new MemoryStream("app=1"u8.ToArray());
         var request = _environment.CreateWebResourceRequest(
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         {
             // A 401 means the token was refused only when it comes from the web-session endpoint.
             // Other 401 pages fall through and count as a successful load.
-            if (e.HttpStatusCode == 401 && Web.CoreWebView2!.Source.Contains("/api/agent/web-session", StringComparison.OrdinalIgnoreCase))
+            if (e.HttpStatusCode == 401 && Web.CoreWebView2!.Source.Contains(AgentApiRoutes.WebSession, StringComparison.OrdinalIgnoreCase))
             {
                 _agent.Logger.Warn("Window", "Website sign-in refused (401): this PC's token is no longer accepted.", null);
                 ShowWebError("This PC is signed out.", "It was removed from your account on the website.", "Sign in again",
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
         if (!Uri.TryCreate(Web.CoreWebView2?.Source, UriKind.Absolute, out var uri))
             return fallback;
         // The sign-in endpoint itself is excluded, or a retry would pass it as its own returnUrl.
-        return AppNavigation.IsSameOrigin(Server, uri) && uri.AbsolutePath != "/api/agent/web-session"
+        return AppNavigation.IsSameOrigin(Server, uri) && uri.AbsolutePath != AgentApiRoutes.WebSession
             ? uri.PathAndQuery
             : fallback;
     }

@@ -71,7 +71,7 @@ public sealed class AgentConnection : IAsyncDisposable
         _serverUrl = serverUrl;
         _hub = new HubConnectionBuilder()
             // Server restarts (deploys) drop the connection; kicking it off once isn't enough.
-            .WithUrl(new Uri(serverUrl, "/hubs/agent"), o =>
+            .WithUrl(new Uri(serverUrl, AgentHubRoutes.Hub), o =>
             {
                 o.AccessTokenProvider = tokenProvider;
                 configure?.Invoke(o);

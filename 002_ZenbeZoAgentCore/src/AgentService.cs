@@ -226,7 +226,7 @@ public sealed class AgentService : IAsyncDisposable
             SetPhase(AgentPhase.Pairing);
             Write($"Pairing code {start.UserCode} issued. Waiting for approval on the website.", category: "Pairing");
 
-            var url = new Uri(new Uri(Settings.ServerUrl), "/pair?code=" + Uri.EscapeDataString(start.UserCode));
+            var url = new Uri(new Uri(Settings.ServerUrl), AgentApiRoutes.PairPage + "?code=" + Uri.EscapeDataString(start.UserCode));
             onCode(start.UserCode, url);
 
             var result = await client.WaitForApprovalAsync(start, ct);

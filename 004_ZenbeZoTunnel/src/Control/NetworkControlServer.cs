@@ -212,12 +212,12 @@ public sealed class NetworkControlServer
                     // "Unknown request."
                     response = request?.Type switch
                     {
-                        "start" when request.Start != null => await _host.StartAsync(request.Start, caller, ct),
-                        "stop" => await _host.StopAsync(request.RoomId, caller),
-                        "status" => new ControlResponse(true, Status: _host.Status()),
-                        "applyGameSettings" when request.GameSettings != null =>
+                        ControlRequest.StartType when request.Start != null => await _host.StartAsync(request.Start, caller, ct),
+                        ControlRequest.StopType => await _host.StopAsync(request.RoomId, caller),
+                        ControlRequest.StatusType => new ControlResponse(true, Status: _host.Status()),
+                        ControlRequest.ApplyGameSettingsType when request.GameSettings != null =>
                             await _host.ApplyGameSettingsAsync(request.GameSettings, caller),
-                        "restoreGameSettings" => await _host.RestoreGameSettingsAsync(caller),
+                        ControlRequest.RestoreGameSettingsType => await _host.RestoreGameSettingsAsync(caller),
                         _ => new ControlResponse(false, "Unknown request."),
                     };
                 }

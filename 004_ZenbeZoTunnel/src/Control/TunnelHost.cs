@@ -176,7 +176,7 @@ public sealed class TunnelHost : IAsyncDisposable
         try { roomKey = Convert.FromBase64String(r.RoomKey); ticket = Convert.FromBase64String(r.RelayTicket); }
         catch (FormatException) { return "Invalid room key or ticket."; }
         if (roomKey.Length != 32) return "Invalid room key.";
-        if (ticket.Length != 82) return "Invalid relay ticket.";
+        if (ticket.Length != RelayTicket.EncodedLength) return "Invalid relay ticket.";
 
         if (r.GameExecutable is { } exe && !IsSafeLocalGamePath(exe)) return "Invalid game path.";
         parts = (ip, subnet, roomKey, ticket);
