@@ -105,7 +105,7 @@ public partial class MainWindow : Window
                 e.Cancel = true;
         };
         core.NavigationCompleted += OnNavigationCompleted;
-        core.PermissionRequested += (_, e) => e.State = Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Deny;
+        core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
         core.DownloadStarting += (_, e) => e.Cancel = true;
         core.ProcessFailed += OnProcessFailed;
         core.DocumentTitleChanged += (_, _) =>

@@ -267,12 +267,9 @@ public sealed class AgentConnection : IAsyncDisposable
             _log.Warn("Game", $"Rejected launch: unknown game mode {command.ModeId}.");
             return;
         }
-        var playerName = command.PlayerName;
-        var session = command.SessionName;
         var mode = command.ModeId + ".mgt";   // validated + catalog-checked above — safe as a settings filename
-        int? maxPlayers = command.MaxPlayers;
         var address = await LocalVirtualAddressIfUpAsync();
-        var setupError = await ApplySettingsAsync(new GameLaunchSettings(playerName, session, mode, maxPlayers, null, address));
+        var setupError = await ApplySettingsAsync(new GameLaunchSettings(command.PlayerName, command.SessionName, mode, command.MaxPlayers, null, address));
         if (setupError is not null)
         {
             _log.Error("Game", "Couldn't set up the game's settings: " + setupError);
@@ -337,12 +334,10 @@ public sealed class AgentConnection : IAsyncDisposable
             return;
         }
         if (!TryGetInstallFor(command.RoomId, out var install)) return;
-        var playerName = command.PlayerName;
-        var address = command.HostVirtualIp;
         var ownAddress = await LocalVirtualAddressIfUpAsync();
         // A joining client gets no session, mode or player cap; only the host address and its own
         // virtual address.
-        var setupError = await ApplySettingsAsync(new GameLaunchSettings(playerName, null, null, null, address, ownAddress));
+        var setupError = await ApplySettingsAsync(new GameLaunchSettings(command.PlayerName, null, null, null, command.HostVirtualIp, ownAddress));
         if (setupError is not null)
         {
             _log.Error("Game", "Couldn't set up the game's settings: " + setupError);
@@ -410,13 +405,12 @@ public sealed class AgentConnection : IAsyncDisposable
             _log.Warn("Game", $"Ignored launch for room {roomId}: this PC hasn't joined its network.");
             return false;
         }
-        var found = _install();
-        if (found is null)
+        install = _install();
+        if (install is null)
         {
             _log.Warn("Game", "Can't launch: Rogue Spear wasn't found on this PC.");
             return false;
         }
-        install = found;
         return true;
     }
 
@@ -503,7 +497,7 @@ public sealed class AgentConnection : IAsyncDisposable
         {
             // For a HubException the message is enough; other exceptions are logged with their
             // details.
-            _log.Warn("Connection", $"Couldn't reach the server ({method}): {ex.Message}", ex as HubException is not null ? null : ex);
+            _log.Warn("Connection", $"Couldn't reach the server ({method}): {ex.Message}", ex is HubException ? null : ex);
         }
     }
 

@@ -49,7 +49,7 @@ public sealed partial class GameSettingsWriter : IGameSettingsStore
         _hive = hive ?? Registry.LocalMachine;
     }
 
-    private Microsoft.Win32.RegistryKey OpenForValues(bool create = false)
+    private RegistryKey? OpenForValues(bool create = false)
     {
         var key = _hive.OpenSubKey(_registryKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree,
             ValueAccess);
@@ -258,14 +258,14 @@ public sealed partial class GameSettingsWriter : IGameSettingsStore
             RegistryValueKind.DWord => int.TryParse(Data, out var dw) && dw is >= 0 and <= 64,
             _ => false,
         };
-        public static BackedUpValue? Read(Microsoft.Win32.RegistryKey key, string name)
+        public static BackedUpValue? Read(RegistryKey key, string name)
         {
             var value = key.GetValue(name);
             // DWord data is kept as its decimal text and parsed back on Write.
             return value is null ? null : new BackedUpValue(key.GetValueKind(name), Convert.ToString(value)!);
         }
 
-        public void Write(Microsoft.Win32.RegistryKey key, string name)
+        public void Write(RegistryKey key, string name)
         {
             if (Kind == RegistryValueKind.DWord)
                 key.SetValue(name, int.Parse(Data), RegistryValueKind.DWord);
