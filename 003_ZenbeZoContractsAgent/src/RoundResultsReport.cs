@@ -1,8 +1,9 @@
 namespace ZenbeZo.Contracts.Agent;
 
 /// <summary>
-/// 返回大厅的一局结算单。Text 是 BlackthornPlus 写出的 PostRoundDump 人读文本,
-/// 原样展示。Server 用内容指纹去重,所以这里不带序列号。
+/// One round's results, sent back to the lobby. Text is the human-readable PostRoundDump text that
+/// BlackthornPlus writes, shown as it is. The server drops duplicates by a fingerprint of the
+/// content, so there is no sequence number here.
 /// </summary>
 public sealed record RoundResultsReport(
     string      FileName,
