@@ -106,17 +106,17 @@ public sealed class AgentLog
             if (lines.Count == 0)
             { return UploadResult.NothingToSend; }
 
-            var points = new List<AgentLogRecord>();
+            var records = new List<AgentLogRecord>();
             foreach (var line in lines)
             {
                 if (Parse(line) is { } record)
-                { points.Add(record); }
+                { records.Add(record); }
             }
             // The drop counter is read and reset here. Its warning is added only to the request
             // and never queued in the outbox, so it is not among the lines counted for removal.
             var dropped = Interlocked.Exchange(ref _dropped, 0);
             // Everything in the outbox is unparseable; remove the whole batch so it does not block every future upload.
-            if (points.Count == 0)
+            if (records.Count == 0)
             {
                 // Removing them also stops the same lines being read again on every later call. The
                 // drop count goes back for the next batch that is sent.
@@ -126,14 +126,14 @@ public sealed class AgentLog
             }
 
             if (dropped > 0)
-            { points.Add(new AgentLogRecord(DateTimeOffset.UtcNow, AgentLogLevel.Warning, "console", $"{dropped} line(s) could not be written to the outbox (full disk?) and are lost.", null)); }
+            { records.Add(new AgentLogRecord(DateTimeOffset.UtcNow, AgentLogLevel.Warning, "console", $"{dropped} line(s) could not be written to the outbox (full disk?) and are lost.", null)); }
 
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, AgentApiRoutes.Logs);
                 request.Headers.Add("X-Agent-Auth", token);
                 request.Headers.UserAgent.Add(new ProductInfoHeaderValue("ZenbeZo.Agent", agentVersion));
-                request.Content = JsonContent.Create(new AgentLogBatch(Environment.MachineName, points), options: JsonSerializerOptions.Web);
+                request.Content = JsonContent.Create(new AgentLogBatch(Environment.MachineName, records), options: JsonSerializerOptions.Web);
                 // Only the status code is used, so there is no need to wait for the body.
                 using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
                 if (response.StatusCode == System.Net.HttpStatusCode.NoContent)

@@ -12,7 +12,7 @@ namespace ZenbeZo.Agent.Core;
 
 /// <summary>
 /// Owns the agent's whole life: pairing, the SignalR connection, reconnection, and the
-/// game installation. The UI (WinForms or MAUI) subscribes to <see cref="Changed"/> and
+/// game installation. The UI (the WPF app) subscribes to <see cref="Changed"/> and
 /// reads the public state; everything it needs to know is in here.
 /// </summary>
 public sealed class AgentService : IAsyncDisposable
